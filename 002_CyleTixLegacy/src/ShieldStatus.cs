@@ -29,7 +29,7 @@ namespace CyleTix.Legacy {
         public static bool ServiceRunning() {
             try {
                 using (var c = new ServiceController("CyleTixWin7Shield")) return c.Status == ServiceControllerStatus.Running;
-            } catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception) { return false; }
+            } catch (Exception ex) when (ex is InvalidOperationException || ex is System.ComponentModel.Win32Exception || ex is NotImplementedException) { return false; }
         }
     }
 }

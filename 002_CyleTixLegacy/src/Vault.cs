@@ -66,7 +66,7 @@ public sealed class Win7Vault
         {
             if ((File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new IOException("Unsafe vault reparse point");
         }
-        if (!applyUserAcl)
+        if (!applyUserAcl || Environment.OSVersion.Platform == PlatformID.Unix)
         {
             return;
         }
@@ -680,7 +680,7 @@ public sealed class Win7Vault
     /// <summary>
     /// Accepts "C:\" drive paths and "\\" UNC paths only; relative or drive-relative paths fail.
     /// </summary>
-    static bool IsFullyQualified(string path) => path.Length >= 3 && ((char.IsLetter(path[0]) && path[1] == ':' && path[2] == '\\') || path.StartsWith(@"\\", StringComparison.Ordinal));
+    static bool IsFullyQualified(string path) => path.Length >= 3 && ((char.IsLetter(path[0]) && path[1] == ':' && path[2] == '\\') || path.StartsWith(@"\\", StringComparison.Ordinal)) || (Path.DirectorySeparatorChar == '/' && path.StartsWith("/", StringComparison.Ordinal));
 }
 
 internal static class VaultJson
