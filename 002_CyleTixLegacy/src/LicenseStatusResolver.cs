@@ -34,12 +34,12 @@ namespace CyleTix.Legacy
                 // v1.0.3: a seat-limited device is never a valid local license — it
                 // must resolve NON-active even in the offline/grace window.
                 return new EffectiveLicense(LicenseState.Trial,
-                    remainingDays: ent.ExpiryUtc.HasValue ? Math.Max(0, (int)Math.Ceiling((ent.ExpiryUtc.Value - DateTime.UtcNow).TotalDays)) : 0,
-                    expiryLocal: ent.ExpiryUtc.HasValue ? ent.ExpiryUtc.Value.ToLocalTime() : DateTime.MinValue,
-                    seatsUsed: ent.SeatsUsed, seatsTotal: ent.SeatsTotal,
-                    keyMasked: ent.KeyMasked, licensed: true,
-                    verification: LicenseVerification.SeatLimit,
-                    lastServerCheckUtc: cr.LastServerCheckUtc);
+                    DaysRemaining: ent.ExpiryUtc.HasValue ? Math.Max(0, (int)Math.Ceiling((ent.ExpiryUtc.Value - DateTime.UtcNow).TotalDays)) : 0,
+                    Expires: ent.ExpiryUtc.HasValue ? ent.ExpiryUtc.Value.ToLocalTime() : DateTime.MinValue,
+                    SeatsUsed: ent.SeatsUsed, SeatsTotal: ent.SeatsTotal,
+                    KeyMasked: ent.KeyMasked, Activated: true,
+                    Verification: LicenseVerification.SeatLimit,
+                    LastVerifiedUtc: cr.LastServerCheckUtc);
             }
             if (ent != null && (ent.Status == LicenseStatus.Active || ent.Status == LicenseStatus.Trial))
             {

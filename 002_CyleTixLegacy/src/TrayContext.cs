@@ -90,8 +90,9 @@ internal sealed partial class TrayContext : ApplicationContext
             try { if (info.IsReady) drives.Add(new DriveSnapshot(info.RootDirectory.FullName, info.DriveType)); }
             catch (IOException) { /* drive vanished between enumeration and query */ }
         }
-        // The system drive's root is passed so the tracker can tell it apart from other drives.
-        var (arrivals, departures) = _tracker.Update(drives, Path.GetPathRoot(Environment.SystemDirectory));
+        // The system drive's root is passed so the tracker can tell it apart from other drives
+        // (Mono has no system directory: its system root is "/").
+        var (arrivals, departures) = _tracker.Update(drives, Path.GetPathRoot(Environment.SystemDirectory is "" ? "/" : Environment.SystemDirectory));
 
         // While the service is running, new drives are not watched here.
         bool serviceRunning = ShieldStatus.ServiceRunning();

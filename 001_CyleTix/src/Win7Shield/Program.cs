@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading;
 using CyleTix.Legacy;
 
@@ -32,7 +33,7 @@ internal static class Program
         {
             case "--list":
                 {
-                    var vault = new Win7Quarantine(settings.VaultFolder);
+                    var vault = new Win7Vault(settings.VaultFolder, DataProtectionScope.LocalMachine, false);
                     foreach (VaultRecord record in vault.List())
                     {
                         Console.WriteLine($"{record.Id}  {record.QuarantinedUtc:o}  {record.DetectionName}  {record.OriginalPath}");
@@ -47,7 +48,11 @@ internal static class Program
                 {
                     break;
                 }
-                new Win7Quarantine(settings.VaultFolder).Restore(args[1]);
+                if (!new Win7Vault(settings.VaultFolder, DataProtectionScope.LocalMachine, false).Restore(args[1]))
+                {
+                    Console.Error.WriteLine("Record " + args[1] + " was not restored.");
+                    return 1;
+                }
                 Console.WriteLine("Restored.");
                 return 0;
 

@@ -10,7 +10,7 @@ internal sealed class ShieldService : ServiceBase
 
     public ShieldService()
     {
-        ServiceName = "MelreNo";
+        ServiceName = "CyleTixWin7Shield";
         CanStop = true;
         CanShutdown = true;
     }

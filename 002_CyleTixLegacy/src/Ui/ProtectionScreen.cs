@@ -141,10 +141,9 @@ namespace CyleTix.Legacy.Ui
                 ForeColor = W7Theme.TextDark, Text = string.Join(Environment.NewLine, lines)
             };
 
-            // These coordinates are relative to the 40-px actions panel, so y=200 and y=210 lie
-            // below its visible area.
-            _check.Location = new Point(0, 200);
-            _state.Location = new Point(216, 210);
+            // These coordinates are relative to the 40-px actions panel.
+            _check.Location = new Point(0, 0);
+            _state.Location = new Point(216, 10);
             _check.Click += delegate { CheckNow(); };
             var actions = new Panel { Dock = DockStyle.Top, Height = 40, BackColor = W7Theme.Card };
             actions.Controls.Add(_check);

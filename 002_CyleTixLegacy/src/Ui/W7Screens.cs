@@ -131,10 +131,10 @@ namespace CyleTix.Legacy.Ui {
                     TextRenderer.DrawText(g, row.Item1, W7Theme.Body, new Point(42, y), W7Theme.TextDark, TextFormatFlags.NoPrefix);
                     // The value column is right-aligned against the card's current width, so it
                     // follows resizing at paint time.
-                    TextRenderer.DrawText(g, row.Item2, W7Theme.BodyBold, new Rectangle(Width - 320, y, 300, 18), c, TextFormatFlags.NoPrefix | TextFormatFlags.Right);
+                    TextRenderer.DrawText(g, row.Item2, W7Theme.BodyBold, new Rectangle(card.Width - 320, y, 300, 18), c, TextFormatFlags.NoPrefix | TextFormatFlags.Right);
                     y += 26;
                 }
-                TextRenderer.DrawText(g, "Not available on Windows 7: kernel pre-execution blocking, YARA / heuristics, and web / firewall / IPS enforcement — these need a signed driver and the .NET 10 engine.", W7Theme.Small, new Rectangle(20, y + 8, Width - 40, 36), W7Theme.TextMuted, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
+                TextRenderer.DrawText(g, "Not available on Windows 7: kernel pre-execution blocking, YARA / heuristics, and web / firewall / IPS enforcement — these need a signed driver and the .NET 10 engine.", W7Theme.Small, new Rectangle(20, y + 8, card.Width - 40, 36), W7Theme.TextMuted, TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak);
             };
             return card;
         }
