@@ -116,6 +116,22 @@ public sealed class UiTests : IDisposable
     }
 
     [Fact]
+    public void DetectedFileIsQuarantinedAndListedOnTheQuarantinePage()
+    {
+        var file = Path.Combine(_dir, "invoice.exe");
+        File.WriteAllText(file, "payload");
+        Assert.Equal("Quarantined", Program.QuarantineDetected(file, "EICAR-Test-File", "test"));
+        Assert.False(File.Exists(file));
+        RunWindow([Program.QuarantineArgument], form =>
+        {
+            var row = All(form).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single();
+            Assert.Equal(["EICAR-Test-File", "Quarantined"], new[] { row.SubItems[0].Text, row.SubItems[1].Text });
+            Assert.Equal(file, row.SubItems[3].Text);
+            return true;
+        });
+    }
+
+    [Fact]
     public void ScreenshotWritesOneDrawnPicturePerPage()
     {
         var folder = Path.Combine(_dir, "shots");
