@@ -116,6 +116,16 @@ public sealed class UiTests : IDisposable
     }
 
     [Fact]
+    public void UpdateCheckButtonAndItsStateShowInsideTheActionsPanel()
+    {
+        OnUiThread(() =>
+        {
+            var check = Find<FlatBtn>(new UpdateScreen(), "Check for updates now");
+            foreach (Control shown in check.Parent.Controls) Assert.InRange(shown.Bottom, 1, check.Parent.Height);
+        });
+    }
+
+    [Fact]
     public void DetectedFileIsQuarantinedAndListedOnTheQuarantinePage()
     {
         var file = Path.Combine(_dir, "invoice.exe");

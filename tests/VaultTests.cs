@@ -13,9 +13,9 @@ public sealed class VaultTests : IDisposable
 
     public void Dispose() { try { Directory.Delete(_dir, true); } catch (IOException) { } }
 
-    (Win7Vault vault, string file, VaultRecord record) QuarantineOne(string content)
+    (Win7Vault vault, string file, VaultRecord record) QuarantineOne(string content, bool perItem = false)
     {
-        var vault = new Win7Vault(Path.Combine(_dir, "vault"), DataProtectionScope.CurrentUser, true, false);
+        var vault = new Win7Vault(Path.Combine(_dir, "vault"), DataProtectionScope.CurrentUser, true, perItem);
         var file = Path.Combine(_dir, "docs", "invoice.exe");
         Directory.CreateDirectory(Path.GetDirectoryName(file));
         File.WriteAllText(file, content);
@@ -24,10 +24,10 @@ public sealed class VaultTests : IDisposable
         return (vault, file, result.Record);
     }
 
-    [Fact]
-    public void QuarantineListRestoreDeleteRoundTrip()
+    [Theory, InlineData(false), InlineData(true)]
+    public void QuarantineListRestoreDeleteRoundTrip(bool perItem)
     {
-        var (vault, file, record) = QuarantineOne("payload");
+        var (vault, file, record) = QuarantineOne("payload", perItem);
         Assert.False(File.Exists(file));
         var listed = Assert.Single(vault.List());
         Assert.Equal(Path.GetFullPath(file), listed.OriginalPath);

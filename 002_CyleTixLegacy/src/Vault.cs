@@ -285,9 +285,11 @@ public sealed class Win7Vault
         return records;
     }
 
-    void Save(List<VaultRecord> records)
+    void Save(List<VaultRecord> records, VaultRecord changed = null)
     {
         if (!_perItem) WriteEncryptedAtomic(IndexPath, VaultJson.Records(records));
+        // Per-item mode has no index: a changed record is rewritten in its own metadata file.
+        else if (changed != null) WriteEncryptedAtomic(Path.Combine(BlobDir, changed.Id + ".json"), VaultJson.Record(changed));
     }
 
     // Atomic encrypted write: payload to a sibling, then replace (or
@@ -510,7 +512,7 @@ public sealed class Win7Vault
             // The status is saved before writing the file, and rolled back if the write fails, so
             // index and disk agree.
             record.RestoreStatus = "restored";
-            Save(records);
+            Save(records, record);
             try
             {
                 using (var fs = new FileStream(record.OriginalPath, FileMode.CreateNew, FileAccess.Write))
@@ -519,7 +521,7 @@ public sealed class Win7Vault
             catch
             {
                 record.RestoreStatus = prior;
-                Save(records);
+                Save(records, record);
                 throw;
             }
             return true;
@@ -614,6 +616,12 @@ public sealed class Win7Vault
     /// </summary>
     public int ProcessPendingRemovals()
     {
+        // The queue is read, worked and written back under one lock, so a path queued meanwhile
+        // is not overwritten.
+        try
+        {
+        return Locked(() =>
+        {
         var pending = LoadPending();
         if (pending.Count == 0) return 0;
         int removed = 0;
@@ -645,6 +653,9 @@ public sealed class Win7Vault
         try { Locked(() => { SavePending(still); return true; }); }
         catch (Exception ex) when (IsVaultFailure(ex)) { }
         return removed;
+        });
+        }
+        catch (Exception ex) when (IsVaultFailure(ex)) { return 0; }
     }
 
     public static string Sha256Hex(byte[] bytes)

@@ -26,15 +26,15 @@ namespace CyleTix.Win7Shield {
 
         public ProcessStartMonitor(Action<int,string> started,Action<string> problem){_started=started;_problem=problem;}
 
-        /// <summary>snapshots existing processes, then subscribes to new starts</summary>
+        /// <summary>subscribes to new starts, then snapshots existing processes</summary>
         public void Start(){
-            // Processes already running before the subscription are reported too, so nothing
-            // started earlier goes uninspected.
+            // The subscription comes first, so a process that starts during the snapshot is seen by
+            // one or both of them and never goes uninspected.
+            TrySubscribe();
             foreach(var process in Process.GetProcesses())using(process){
                 string image=ImagePath(process.Id);
                 if(image!=null)_started(process.Id,image);
             }
-            TrySubscribe();
         }
 
         void TrySubscribe(){
@@ -42,8 +42,9 @@ namespace CyleTix.Win7Shield {
                 // Checked under the gate, because the retry timer and OnStopped can race with a
                 // subscribe already in progress or with Dispose.
                 if(_disposed||Running)return;
+                ManagementEventWatcher watcher=null;
                 try {
-                    var watcher=new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_ProcessStartTrace"));
+                    watcher=new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM Win32_ProcessStartTrace"));
                     watcher.EventArrived+=delegate(object _,EventArrivedEventArgs e){OnStarted(e.NewEvent);};
                     watcher.Stopped+=delegate(object _,StoppedEventArgs _){OnStopped();};
                     watcher.Start();
@@ -52,6 +53,7 @@ namespace CyleTix.Win7Shield {
                     _watcher=watcher;Running=true;
                     _retry?.Dispose();_retry=null;
                 } catch(Exception ex) when(ex is ManagementException||ex is UnauthorizedAccessException||ex is COMException) {
+                    watcher?.Dispose();
                     _problem("Process-start monitoring is unavailable: "+ex.GetType().Name+" "+ex.Message);
                     // Retries every 60 seconds. Only one timer ever exists, and it is reused
                     // across failures.
@@ -64,6 +66,8 @@ namespace CyleTix.Win7Shield {
             lock(_gate){
                 if(_disposed)return;
                 Running=false;
+                // The stopped watcher is released here; a later retry subscribes a new one.
+                var stopped=_watcher;_watcher=null;stopped?.Dispose();
                 _problem("Process-start monitoring stopped; retrying.");
                 if(_retry==null)_retry=new Timer(delegate(object _){TrySubscribe();},null,60000,60000);
             }

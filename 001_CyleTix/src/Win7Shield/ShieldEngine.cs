@@ -311,7 +311,7 @@ public sealed class ShieldEngine : IDisposable
 
     private bool AddWatcher(string root)
     {
-        FileSystemWatcher watcher;
+        FileSystemWatcher? watcher = null;
         try
         {
             watcher = new FileSystemWatcher(root)
@@ -332,12 +332,19 @@ public sealed class ShieldEngine : IDisposable
 
             lock (_gate)
             {
+                // Once Dispose has begun dropping the watchers, a watcher made now is not kept.
+                if (_stopping.IsSet)
+                {
+                    watcher.Dispose();
+                    return false;
+                }
                 _watchers[root] = watcher;
             }
             return true;
         }
         catch (Exception error) when (error is IOException or ArgumentException or UnauthorizedAccessException)
         {
+            watcher?.Dispose();
             // A drive that vanishes mid-setup, or a path that is not a directory: recorded
             // and retried by the next reconciliation rather than taking the service down.
             Emit(ShieldEventKind.Monitoring, root, "", "NotWatched", error.GetType().Name);

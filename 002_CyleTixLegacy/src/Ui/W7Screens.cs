@@ -395,6 +395,12 @@ namespace CyleTix.Legacy.Ui {
 
         private int _x;
 
+        /// <summary>The running timer keeps the strip alive, so it is released with the strip.</summary>
+        protected override void Dispose(bool disposing) {
+            if (disposing) _t.Dispose();
+            base.Dispose(disposing);
+        }
+
         protected override void OnPaint(PaintEventArgs e) {
             e.Graphics.Clear(W7Theme.Card);
             W7Theme.FillRound(e.Graphics, new Rectangle(0, 1, Width, 4), 2, W7Theme.CardBorder);
