@@ -82,7 +82,7 @@ namespace CyleTix.Legacy.Ui
         {
             Graphics g = e.Graphics;
             g.Clear(W7Theme.Card);
-            W7Theme.Card3(g, new Rectangle(0, 0, Width - 1, Height - 1), 10, W7Theme.AppBackground, W7Theme.CardBorder);
+            W7Theme.DrawCard(g, new Rectangle(0, 0, Width - 1, Height - 1), 10, W7Theme.AppBackground, W7Theme.CardBorder);
 
             Color pillBg = _kind == 0 ? W7Theme.GreenSoft : (_kind == 1 ? W7Theme.AmberSoft : W7Theme.C("#EEF2F7"));
             Color pillFg = _kind == 0 ? W7Theme.Green : (_kind == 1 ? W7Theme.Amber : W7Theme.TextMuted);

@@ -70,7 +70,7 @@ namespace CyleTix.Legacy.Ui {
 
         protected override void OnPaintBackground(PaintEventArgs e) {
             e.Graphics.Clear(Parent != null ? Parent.BackColor : W7Theme.AppBackground);
-            W7Theme.Card3(e.Graphics, new Rectangle(0, 0, Width - 1, Height - 1), 10, _fill, _border);
+            W7Theme.DrawCard(e.Graphics, new Rectangle(0, 0, Width - 1, Height - 1), 10, _fill, _border);
         }
     }
 
@@ -99,15 +99,15 @@ namespace CyleTix.Legacy.Ui {
             var r = new Rectangle(0, 0, Width - 1, Height - 1);
             Color text;
             if (!Enabled) {
-                W7Theme.Card3(g, r, 6, W7Theme.C("#E6EAF0"), W7Theme.C("#D3D9E2"));
+                W7Theme.DrawCard(g, r, 6, W7Theme.C("#E6EAF0"), W7Theme.C("#D3D9E2"));
                 text = W7Theme.C("#9AA5B1");
             } else if (_outline) {
                 // On a dark card the outline and its text are light; on a light one they take the primary colour.
                 bool dark = Parent != null && Parent.BackColor.GetBrightness() < 0.4f;
                 text = dark ? W7Theme.TextOnDark : W7Theme.Primary;
-                W7Theme.Card3(g, r, 6, Parent != null ? Parent.BackColor : W7Theme.Card, dark ? W7Theme.TextOnDarkDim : W7Theme.Primary);
+                W7Theme.DrawCard(g, r, 6, Parent != null ? Parent.BackColor : W7Theme.Card, dark ? W7Theme.TextOnDarkDim : W7Theme.Primary);
             } else {
-                W7Theme.Card3(g, r, 6, _back, _back);
+                W7Theme.DrawCard(g, r, 6, _back, _back);
                 text = Color.White;
             }
             TextRenderer.DrawText(g, Text, Font, r, text, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
