@@ -100,7 +100,7 @@ public sealed class ShieldOptions
 /// </summary>
 public sealed class ShieldEngine : IDisposable
 {
-    private readonly ShieldOptions _o;
+    private readonly ShieldOptions _options;
 
     private readonly object _gate = new();
     /// <summary>
@@ -137,7 +137,7 @@ public sealed class ShieldEngine : IDisposable
 
     public ShieldEngine(ShieldOptions options)
     {
-        _o = options;
+        _options = options;
     }
 
     public long FilesScanned => Interlocked.Read(ref _scanned);
@@ -174,7 +174,7 @@ public sealed class ShieldEngine : IDisposable
         // now on are scanned.
         ReconcileDrives(sweepArrivals: false);
 
-        for (int i = 0; i < _o.Workers; i++)
+        for (int i = 0; i < _options.Workers; i++)
         {
             Begin(ScanLoop, "CyleTix-Shield-Scan");
         }
@@ -224,11 +224,11 @@ public sealed class ShieldEngine : IDisposable
     {
         // A path outside the scan scope is scanned only when it may not be remediated. This means
         // Windows images are still checked, and are only reported.
-        if (!_o.Policy.ShouldScan(image))
+        if (!_options.Policy.ShouldScan(image))
         {
             // Outside the scanned scope, only files that may not be remediated (Windows
             // files) are still checked, and those are only reported.
-            if (_o.Policy.MayRemediate(image))
+            if (_options.Policy.MayRemediate(image))
             {
                 return;
             }
@@ -241,7 +241,7 @@ public sealed class ShieldEngine : IDisposable
         }
         Interlocked.Increment(ref _detections);
 
-        if (!_o.Policy.MayRemediate(image))
+        if (!_options.Policy.MayRemediate(image))
         {
             Emit(ShieldEventKind.Detection, image, threat, "Reported",
                 "Running Windows file: not ended or moved automatically");
@@ -250,7 +250,7 @@ public sealed class ShieldEngine : IDisposable
 
         // The process is ended before the quarantine because a running image is normally held
         // open.
-        bool ended = _o.Terminate(pid, image);
+        bool ended = _options.Terminate(pid, image);
         Emit(ShieldEventKind.ProcessBlocked, image, threat,
             ended ? "ProcessEnded" : "ProcessNotEnded", "The process started before it was scanned");
         Remediate(image, threat, "process start");
@@ -265,7 +265,7 @@ public sealed class ShieldEngine : IDisposable
         IReadOnlyList<string> roots;
         try
         {
-            roots = _o.ListRoots();
+            roots = _options.ListRoots();
         }
         catch (IOException)
         {
@@ -387,7 +387,7 @@ public sealed class ShieldEngine : IDisposable
 
     private void Enqueue(string path, string reason)
     {
-        if (_stopping.IsSet || !_o.Policy.ShouldScan(path))
+        if (_stopping.IsSet || !_options.Policy.ShouldScan(path))
         {
             return;
         }
@@ -400,14 +400,14 @@ public sealed class ShieldEngine : IDisposable
             // scanned at 30,000 ms.
             if (_pending.TryGetValue(path, out Pending? existing))
             {
-                DateTime due = now.AddMilliseconds(_o.DebounceMs);
-                DateTime cap = existing.First.AddMilliseconds(_o.MaxWriteWaitMs);
+                DateTime due = now.AddMilliseconds(_options.DebounceMs);
+                DateTime cap = existing.First.AddMilliseconds(_options.MaxWriteWaitMs);
                 existing.Due = due < cap ? due : cap;
                 return;
             }
             // Paths already pending keep being debounced when the queue is full. Only new paths
             // are dropped.
-            if (_pending.Count >= _o.MaxPending)
+            if (_pending.Count >= _options.MaxPending)
             {
                 // Recorded rather than silent: a later sweep re-derives these files from disk.
                 if (_pendingOverflowUtc != DateTime.MinValue)
@@ -418,7 +418,7 @@ public sealed class ShieldEngine : IDisposable
             }
             else
             {
-                _pending[path] = new Pending { First = now, Due = now.AddMilliseconds(_o.DebounceMs), Reason = reason };
+                _pending[path] = new Pending { First = now, Due = now.AddMilliseconds(_options.DebounceMs), Reason = reason };
                 return;
             }
         }
@@ -505,12 +505,12 @@ public sealed class ShieldEngine : IDisposable
     {
         // Attempts lives on the Pending object across retries. With the defaults of 10 attempts
         // and 2000 ms, a file is given up after about 20 seconds.
-        if (++item.Attempts >= _o.MaxAttempts)
+        if (++item.Attempts >= _options.MaxAttempts)
         {
             NoteUnscanned(path, why);
             return;
         }
-        item.Due = DateTime.UtcNow.AddMilliseconds(_o.RetryMs);
+        item.Due = DateTime.UtcNow.AddMilliseconds(_options.RetryMs);
         lock (_gate)
         {
             // A fresh event may have queued the path again in the meantime. That newer entry is
@@ -532,7 +532,7 @@ public sealed class ShieldEngine : IDisposable
 
     private void ScanAndRemediate(string path, string reason)
     {
-        if (!_o.Policy.ShouldScan(path))
+        if (!_options.Policy.ShouldScan(path))
         {
             return;
         }
@@ -559,7 +559,7 @@ public sealed class ShieldEngine : IDisposable
         }
         Interlocked.Increment(ref _detections);
 
-        if (!_o.Policy.MayRemediate(path))
+        if (!_options.Policy.MayRemediate(path))
         {
             Emit(ShieldEventKind.Detection, path, threat, "Reported",
                 "Windows file: not moved automatically");
@@ -576,7 +576,7 @@ public sealed class ShieldEngine : IDisposable
     private string? ScanCached(string path)
     {
         var info = new FileInfo(path);
-        string version = _o.ScannerVersion();
+        string version = _options.ScannerVersion();
         long length = info.Length;
         long ticks = info.LastWriteTimeUtc.Ticks;
 
@@ -588,7 +588,7 @@ public sealed class ShieldEngine : IDisposable
             return null;
         }
 
-        string? threat = _o.Scan(path);
+        string? threat = _options.Scan(path);
         Interlocked.Increment(ref _scanned);
         if (threat is not null)
         {
@@ -608,16 +608,16 @@ public sealed class ShieldEngine : IDisposable
 
     private void Remediate(string path, string threat, string reason)
     {
-        QuarantineOutcome outcome = _o.Quarantine(path, threat);
+        QuarantineOutcome outcome = _options.Quarantine(path, threat);
         // There are at most 5 further tries, each after half of RetryMs (1000 ms by default), so
         // about 5 extra seconds before the outcome is left as InUse.
         for (int attempt = 0; outcome == QuarantineOutcome.InUse && attempt < 5 && !_stopping.IsSet; attempt++)
         {
             // Locked means a process is holding it: end the processes running this
             // image, then try the quarantine again.
-            _o.TerminateByImage(path);
-            _stopping.Wait(_o.RetryMs / 2);
-            outcome = _o.Quarantine(path, threat);
+            _options.TerminateByImage(path);
+            _stopping.Wait(_options.RetryMs / 2);
+            outcome = _options.Quarantine(path, threat);
         }
         // The final outcome is reported whatever it is, including InUse or Refused.
         Emit(ShieldEventKind.Detection, path, threat, outcome.ToString(), reason);
@@ -693,7 +693,7 @@ public sealed class ShieldEngine : IDisposable
 
     private void DriveLoop()
     {
-        while (!_stopping.Wait(_o.DrivePollMs))
+        while (!_stopping.Wait(_options.DrivePollMs))
         {
             // Removable media is found by polling the roots every few seconds.
             ReconcileDrives(true);
@@ -702,7 +702,7 @@ public sealed class ShieldEngine : IDisposable
             lock (_gate)
             {
                 // After an overflow, sweep only once the queue has drained below half.
-                if (_pendingOverflowUtc == DateTime.MinValue || _pending.Count >= _o.MaxPending / 2)
+                if (_pendingOverflowUtc == DateTime.MinValue || _pending.Count >= _options.MaxPending / 2)
                 {
                     continue;
                 }
@@ -749,7 +749,7 @@ public sealed class ShieldEngine : IDisposable
 
             foreach (string file in files)
             {
-                if (_o.Policy.ShouldScan(file))
+                if (_options.Policy.ShouldScan(file))
                 {
                     yield return file;
                 }
@@ -760,7 +760,7 @@ public sealed class ShieldEngine : IDisposable
                 {
                     // Junctions and symbolic links are not descended, which avoids loops and keeps
                     // the walk inside the root.
-                    if (_o.Policy.ShouldScan(child) &&
+                    if (_options.Policy.ShouldScan(child) &&
                         (File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0)
                     {
                         folders.Push(child);
@@ -787,7 +787,7 @@ public sealed class ShieldEngine : IDisposable
         try
         {
             // Only IO and access errors from the reporter are swallowed here.
-            _o.Report(new ShieldEvent(DateTime.UtcNow, kind, path, threat, action, detail));
+            _options.Report(new ShieldEvent(DateTime.UtcNow, kind, path, threat, action, detail));
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {

@@ -375,13 +375,13 @@ namespace CyleTix.Legacy.Ui {
 
     internal sealed class ProgressStrip : Control {
         public bool Running;
-        private readonly System.Windows.Forms.Timer _t;
+        private readonly System.Windows.Forms.Timer _timer;
         public ProgressStrip() {
             W7Theme.EnableDoubleBuffer(this);
             // The 30 ms timer runs for the control's lifetime, but it only moves and repaints the
             // bar while Running is set.
-            _t = new System.Windows.Forms.Timer { Interval = 30 };
-            _t.Tick += (s, e) => {
+            _timer = new System.Windows.Forms.Timer { Interval = 30 };
+            _timer.Tick += (s, e) => {
                 if (Running) {
                     // _x wraps at the width plus 120, the bar's length. The bar, drawn from _x −
                     // 120, slides in from the left and fully off the right before restarting. For
@@ -390,14 +390,14 @@ namespace CyleTix.Legacy.Ui {
                     Invalidate();
                 }
             };
-            _t.Start();
+            _timer.Start();
         }
 
         private int _x;
 
         /// <summary>The running timer keeps the strip alive, so it is released with the strip.</summary>
         protected override void Dispose(bool disposing) {
-            if (disposing) _t.Dispose();
+            if (disposing) _timer.Dispose();
             base.Dispose(disposing);
         }
 
