@@ -33,7 +33,7 @@ namespace CyleTix.Legacy
             if (e.Verification == LicenseVerification.CacheInvalid)
                 return new LicenceView("Licence needs activating again", "The saved activation was changed or belongs to another PC. Enter your key again.", Color.Firebrick);
             if (e.Verification == LicenseVerification.RecheckRequired)
-                return new LicenceView("Check your licence", key + "CyleTix has not reached the server for over " + 7 + " days. Connect to the internet to confirm your subscription.", Color.DarkOrange);
+                return new LicenceView("Check your licence", key + "CyleTix has not reached the server for over " + SubscriptionPolicy.OfflineGraceDays + " days. Connect to the internet to confirm your subscription.", Color.DarkOrange);
             // Activated separates a paid licence that lapsed from a trial that ended.
             if (e.State == LicenseState.Expired && e.Activated)
                 return new LicenceView("Expired", key + "Your subscription has expired. Renew now.", Color.Firebrick);

@@ -41,7 +41,7 @@ namespace CyleTix.Legacy
             var requested = ExplorerScanRequest.Parse(args);
             // With no request the window opens with no targets; "::computer" expands to every
             // ready fixed drive.
-            var targets = requested == "::computer" ? FixedDrives()
+            var targets = requested == ExplorerScanRequest.Computer ? FixedDrives()
                 : requested == null ? new List<string>() : new List<string> { requested };
             // Page indexes 4, 6 and 1 are the ShellForm page positions for quarantine, licence and
             // scan.

@@ -127,7 +127,7 @@ namespace CyleTix.Legacy.Ui
                 // Fourteen days or less counts as up to date, so age 14 is "up to date" and age 15
                 // is "update recommended".
                 lines.Add("Age:                   " + (age == 1 ? "1 day" : age + " days") +
-                    (age <= 14 ? "  (up to date)" : "  (update recommended)"));
+                    (age <= DefinitionAge.RedAfterDays ? "  (up to date)" : "  (update recommended)"));
             }
             else lines.Add("Definitions could not be loaded.");
             lines.Add("");

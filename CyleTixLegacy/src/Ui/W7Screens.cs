@@ -40,7 +40,7 @@ namespace CyleTix.Legacy.Ui {
             int s = 100;
             if (!defsLoaded) s -= 60;
             if (!shield) s -= 25;
-            if (age > 14) s -= 15; else if (age > 3) s -= 5;
+            if (age > DefinitionAge.RedAfterDays) s -= 15; else if (age > DefinitionAge.AmberAfterDays) s -= 5;
             return Math.Max(0, Math.Min(100, s));
         }
 
@@ -87,7 +87,7 @@ namespace CyleTix.Legacy.Ui {
             table.Controls.Add(StatCard("Real-time shield", shield ? "On" : "Off", shield ? "user-mode, active" : "not running", shield ? W7Theme.Green : W7Theme.Amber), 1, 0);
             // Age 14 and under reads as up to date. Above 14 is amber, matching the largest age
             // penalty in Score.
-            table.Controls.Add(StatCard("Definitions age", age < 0 ? "—" : age.ToString() + (age == 1 ? " day" : " days"), age < 0 ? "—" : age <= 14 ? "up to date" : "update recommended", age < 0 ? W7Theme.Red : age <= 14 ? W7Theme.Green : W7Theme.Amber), 2, 0);
+            table.Controls.Add(StatCard("Definitions age", age < 0 ? "—" : age.ToString() + (age == 1 ? " day" : " days"), age < 0 ? "—" : age <= DefinitionAge.RedAfterDays ? "up to date" : "update recommended", age < 0 ? W7Theme.Red : age <= DefinitionAge.RedAfterDays ? W7Theme.Green : W7Theme.Amber), 2, 0);
             table.Controls.Add(StatCard("Quarantine", vault.ToString(), vault == 1 ? "item" : "items", vault > 0 ? W7Theme.Amber : W7Theme.Green), 3, 0);
             return table;
         }
@@ -111,7 +111,7 @@ namespace CyleTix.Legacy.Ui {
             // Item3 is the row state: 0 is green with a tick, 1 is amber, and 2 is muted grey for
             // neutral or unknown.
             var rows = new[] {
-                Tuple.Create("Virus definitions", defs == null ? "Not loaded" : age <= 14 ? "Loaded, up to date" : "Update recommended", defs == null || age > 14 ? 1 : 0),
+                Tuple.Create("Virus definitions", defs == null ? "Not loaded" : age <= DefinitionAge.RedAfterDays ? "Loaded, up to date" : "Update recommended", defs == null || age > DefinitionAge.RedAfterDays ? 1 : 0),
                 Tuple.Create("Real-time shield", shield ? "On (user-mode)" : "Off", shield ? 0 : 1),
                 Tuple.Create("Windows Firewall", fw.HasValue ? (fw.Value ? "On" : "Off") : "Unknown", fw == true ? 0 : (fw == false ? 1 : 2)),
                 Tuple.Create("Automatic definition updates", "Every 2 hours (scheduled)", 2),
