@@ -97,7 +97,7 @@ namespace CyleTix.Legacy
         public static EvvinexContent ReadEvvinex(string path)
         {
             byte[] file = File.ReadAllBytes(path);
-            // Rejects anything shorter than 9 bytes or not starting with "EVVINEX1"; bytes 4..7 hold
+            // Rejects anything shorter than 9 bytes or not starting with "PAV1"; bytes 4..7 hold
             // the little-endian metadata length, and the check below keeps it within the file and
             // at most 64 KiB.
             if (file.Length < 9 || file[0] != 'P' || file[1] != 'A' || file[2] != 'V' || file[3] != '1')
